@@ -1081,7 +1081,7 @@ class MainForm : Form
         {
             bigBtn.Text = action;
             bigBtn.Icon = icon;
-            bigBtn.Style = clickable ? BtnStyle.Solid : BtnStyle.Progress;
+            bigBtn.Style = clickable ? BtnStyle.Main : BtnStyle.Busy;
             bigBtn.Enabled = clickable;
             bigBtn.Font = Theme.F(700, 16);
             bigBtn.Progress = syncing ? progress : -1;

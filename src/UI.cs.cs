@@ -242,3 +242,68 @@ class NoticePanel:Form{
     /// </summary>
     public static void Snapshot(string png,List<string[]> items){using(NoticePanel f=new NoticePanel(items,u=>{})){f.Location=new Point(-4000,-4000);f.Show();Application.DoEvents();using(Bitmap b=new Bitmap(f.Width,f.Height)){f.DrawToBitmap(b,new Rectangle(0,0,f.Width,f.Height));b.Save(png,System.Drawing.Imaging.ImageFormat.Png);}}}
 }
+/// <summary>Caption above a themed box holding a borderless text box.</summary>
+class Field:Control{
+    public readonly TextBox Box;
+    static readonly Color BoxFill=Color.FromArgb(16,27,21);
+    public Field(string caption,bool password=false){
+        Text=caption;DoubleBuffered=true;TabStop=false;BackColor=Theme.Bg;Font=Theme.F(600,13);Size=new Size(284,70);
+        Box=new TextBox{BorderStyle=BorderStyle.None,UseSystemPasswordChar=password,BackColor=BoxFill,ForeColor=Theme.Fg,Font=Theme.F(400,15),Location=new Point(14,34),Width=256};
+        Box.Top=24+(44-Box.Height)/2;
+        Box.GotFocus+=(s,e)=>Invalidate();Box.LostFocus+=(s,e)=>Invalidate();
+        Click+=(s,e)=>Box.Focus();
+        Controls.Add(Box);
+    }
+    protected override void OnPaint(PaintEventArgs e){
+        Graphics g=e.Graphics;g.SmoothingMode=SmoothingMode.AntiAlias;g.Clear(BackColor);
+        TextRenderer.DrawText(g,Text,Font,new Point(0,0),Theme.Label,TextFormatFlags.NoPrefix|TextFormatFlags.NoPadding);
+        using(GraphicsPath p=Theme.Round(new RectangleF(.5f,24.5f,Width-1.5f,44),10)){
+            using(SolidBrush b=new SolidBrush(BoxFill))g.FillPath(b,p);
+            using(Pen pen=new Pen(Box.Focused?Theme.Accent:Theme.CardLine))g.DrawPath(pen,p);
+        }
+    }
+}
+/// <summary>Owner-drawn rounded button; Progress 0..1 fills a Busy button, -1 shows none.</summary>
+class PillButton:Control{
+    public BtnStyle Style=BtnStyle.Main;public Glyph Icon=Glyph.None;public int Radius=12;public float Progress=-1;bool hover;
+    public PillButton(string text){
+        Text=text;DoubleBuffered=true;Cursor=Cursors.Hand;BackColor=Theme.Bg;Font=Theme.F(700,15);Size=new Size(160,46);
+        MouseEnter+=(s,e)=>{hover=true;Invalidate();};MouseLeave+=(s,e)=>{hover=false;Invalidate();};
+    }
+    protected override void OnTextChanged(EventArgs e){base.OnTextChanged(e);Invalidate();}
+    protected override void OnEnabledChanged(EventArgs e){base.OnEnabledChanged(e);Cursor=Enabled?Cursors.Hand:Cursors.Default;Invalidate();}
+    protected override void OnPaint(PaintEventArgs e){
+        Graphics g=e.Graphics;g.SmoothingMode=SmoothingMode.AntiAlias;g.TextRenderingHint=System.Drawing.Text.TextRenderingHint.AntiAlias;g.Clear(BackColor);
+        bool lit=hover&&Enabled;Color fill,line,text;
+        switch(Style){
+            case BtnStyle.Ghost:fill=lit?Color.FromArgb(21,33,26):BackColor;line=lit?Theme.Accent:Theme.CardLine;text=Enabled?Theme.Fg:Theme.Dim;break;
+            case BtnStyle.Busy:fill=Color.FromArgb(21,51,34);line=Color.FromArgb(22,79,45);text=Theme.Fg;break;
+            case BtnStyle.Soon:fill=Color.FromArgb(28,39,33);line=fill;text=Theme.Dim;break;
+            default:fill=!Enabled?Color.FromArgb(40,110,70):lit?Color.FromArgb(96,232,150):Theme.Accent;line=fill;text=Theme.Ink;break;
+        }
+        RectangleF r=new RectangleF(.5f,.5f,Width-1.5f,Height-1.5f);
+        using(GraphicsPath p=Theme.Round(r,Radius)){
+            using(SolidBrush b=new SolidBrush(fill))g.FillPath(b,p);
+            if(Style==BtnStyle.Busy&&Progress>=0){
+                g.SetClip(new RectangleF(0,0,Width*Math.Min(1,Progress),Height));
+                using(SolidBrush b=new SolidBrush(Color.FromArgb(120,Theme.Accent)))g.FillPath(b,p);
+                g.ResetClip();
+            }
+            using(Pen pen=new Pen(line))g.DrawPath(pen,p);
+        }
+        Size ts=TextRenderer.MeasureText(g,Text,Font,Size.Empty,TextFormatFlags.NoPadding|TextFormatFlags.NoPrefix);
+        float icon=Icon==Glyph.None?0:18,w=ts.Width+(icon>0?icon+10:0),x=(Width-w)/2;
+        if(icon>0)Theme.DrawGlyph(g,Icon,new RectangleF(x,(Height-icon)/2,icon,icon),text,2f);
+        TextRenderer.DrawText(g,Text,Font,new Point((int)(x+(icon>0?icon+10:0)),(Height-ts.Height)/2),text,TextFormatFlags.NoPadding|TextFormatFlags.NoPrefix);
+    }
+}
+/// <summary>Small badge beside the account name: a verified mark, or a warning while the email is not verified.</summary>
+class MailBadge:Control{
+    public bool Ok=true;
+    public MailBadge(Color back){BackColor=back;DoubleBuffered=true;Cursor=Cursors.Hand;Size=new Size(18,18);}
+    protected override void OnPaint(PaintEventArgs e){
+        Graphics g=e.Graphics;g.SmoothingMode=SmoothingMode.AntiAlias;g.Clear(BackColor);
+        using(SolidBrush b=new SolidBrush(Ok?Theme.Accent:Theme.Warn))g.FillEllipse(b,.5f,.5f,Width-1.5f,Height-1.5f);
+        Theme.DrawGlyph(g,Ok?Glyph.Check:Glyph.Warn,new RectangleF(4,4,Width-8,Height-8),Theme.Ink,2f);
+    }
+}

@@ -95,7 +95,7 @@ class SetupForm : Form
     Controls.Add(new Label { Text = "Muốn ghim lên thanh Taskbar: mở Start, chuột phải vào O3 Memories → Ghim vào thanh tác vụ (Windows chỉ cho bạn tự ghim).", Font = Theme.F(400, 12), ForeColor = Theme.Dim, AutoSize = false, Size = new Size(430, 36), Location = new Point(56, 238), BackColor = Theme.Card });
     auto = new CheckRow("Tự mở launcher khi khởi động Windows") { Checked = false, Location = new Point(28, 280), Size = new Size(460, 32), BackColor = Theme.Card };
     Controls.AddRange(new Control[] { desk, start, auto });
-    msg = new Label { ForeColor = Theme.Red, Font = Theme.F(400, 12), AutoSize = false, Size = new Size(250, 40), Location = new Point(28, 338), BackColor = Theme.Card };
+    msg = new Label { ForeColor = Theme.Red, Font = Theme.F(400, 12), AutoSize = false, Size = new Size(200, 40), Location = new Point(28, 338), BackColor = Theme.Card };
     Controls.Add(msg);
     var ok = new PillButton("Cài đặt") { Location = new Point(342, 332), Size = new Size(150, 46), BackColor = Theme.Card, Font = Theme.F(700, 15), Radius = 10, Icon = Glyph.Download };
     var no = new PillButton("Hủy") { Style = BtnStyle.Ghost, Location = new Point(236, 332), Size = new Size(96, 46), BackColor = Theme.Card, Font = Theme.F(600, 15), Radius = 10 };
