@@ -9,7 +9,7 @@ using System.Windows.Forms;
 class ThemedDialog : Form
 {
   protected const int Wd = 340;
-  int y = 76;                                   // top of the next row
+  int y;                                        // top of the next row
   Label err;
 
   protected ThemedDialog(string title)
@@ -20,7 +20,9 @@ class ThemedDialog : Form
     DoubleBuffered = true; KeyPreview = true;
     var x = new IconButton(Glyph.Close, Theme.Card) { Location = new Point(Wd - 48, 10) };
     x.Click += delegate { Close(); }; Controls.Add(x);
-    Controls.Add(new Label { Text = title, Font = Theme.F(700, 20), AutoSize = false, Size = new Size(Wd - 90, 32), Location = new Point(28, 26), BackColor = Theme.Card });
+    y = 26;
+    Wrapped(title, Theme.F(700, 20), Theme.Fg, Wd - 90);
+    y += 8;
     KeyDown += delegate (object s, KeyEventArgs e)
     {
       if (e.KeyCode == Keys.Return) { e.SuppressKeyPress = true; Submit(); }
@@ -28,10 +30,12 @@ class ThemedDialog : Form
     };
   }
 
-  protected void Note(string text, Color colour)
+  protected void Note(string text, Color colour) { Wrapped(text, Theme.F(400, 14), colour, Wd - 56); }
+
+  void Wrapped(string text, Font font, Color colour, int width)
   {
-    var l = new Label { Text = text, ForeColor = colour, Font = Theme.F(400, 14), AutoSize = false, Location = new Point(28, y), BackColor = Theme.Card };
-    l.Size = new Size(Wd - 56, TextRenderer.MeasureText(text, l.Font, new Size(Wd - 56, 1000), TextFormatFlags.WordBreak).Height + 4);
+    var l = new Label { Text = text, ForeColor = colour, Font = font, AutoSize = false, Location = new Point(28, y), BackColor = Theme.Card };
+    l.Size = new Size(width, TextRenderer.MeasureText(text, font, new Size(width, 1000), TextFormatFlags.WordBreak).Height + 4);
     Controls.Add(l); y += l.Height + 10;
   }
 

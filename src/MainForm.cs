@@ -18,9 +18,9 @@ using System.Web.Script.Serialization;
 // game page. Signing in also verifies the game files and patches them.
 class MainForm : Form
 {
-    const string HomeUrl = "https://portal.example";
+    string HomeUrl => ini.Get("home", "https://portal.example");
     const string ForumUrl = "https://t.me/+PLACEHOLDER_INVITE";
-    const string NewsUrl = HomeUrl + "/files/news.json";
+    string NewsUrl => HomeUrl + "/files/news.json";
     const int W = 1024, H = 656, PanelX = 664;
 
     // Login page
@@ -120,6 +120,7 @@ class MainForm : Form
         string server = ini.Get("server", ""), server11 = ini.Get("server11", "");
         if (server != "") { Engine.E14.GameAddr = server; Engine.E14.Api = Api.Base = "http://" + server; }
         if (server11 != "") { Engine.E11.GameAddr = server11; Engine.E11.Api = "http://" + server11; Engine.E11.Files = "http://" + server11 + "/files/"; }
+        if (ini.Get("home", "") != "") Engine.E14.Files = HomeUrl + "/files/";
         cur = Engine.E14;
         serverAddr = Engine.E14.GameAddr;
         GameSync.Base = Engine.E14.Files;
