@@ -78,7 +78,7 @@ static class GameSync
     {
         var need = todo.ToDictionary(i => i.Path, i => i); // path -> bản mục tiêu
         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-        string root = Path.GetFullPath(dir).TrimEnd('\\') + "\\";
+        string root = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         string tmp = Path.Combine(dir, "_o3pack.tmp");
         long done = 0;      // byte gói đã tải xong (cộng dồn qua các gói)
         try {
@@ -113,7 +113,7 @@ static class GameSync
                         if (!pk.Files.TryGetValue(ent.FullName, out fileMd5) || fileMd5 != it.Md5) continue;
                         string dest = Path.GetFullPath(Path.Combine(root, ent.FullName.Replace('/', '\\')));
                         // Entries resolving outside the game folder are skipped. The trailing
-                        // backslash on `root` keeps a sibling folder with the same prefix from
+                        // separator on `root` keeps a sibling folder with the same prefix from
                         // matching.
                         if (!dest.StartsWith(root, StringComparison.OrdinalIgnoreCase)) continue; // chặn "../" trong tên file của gói
                         Directory.CreateDirectory(Path.GetDirectoryName(dest));
@@ -293,9 +293,9 @@ static class GameSync
     static string InDir(string dir, string path)
     {
         string full = Path.Combine(dir, path.Replace('/', '\\'));
-        // An empty `dir` means the current folder. The trailing backslash stops "Game" from
+        // An empty `dir` means the current folder. The trailing separator stops "Game" from
         // matching "Game2".
-        string root = Path.GetFullPath(string.IsNullOrEmpty(dir) ? "." : dir).TrimEnd('\\') + "\\";
+        string root = Path.GetFullPath(string.IsNullOrEmpty(dir) ? "." : dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         if (!Path.GetFullPath(full).StartsWith(root, StringComparison.OrdinalIgnoreCase))
             throw new System.Exception("đường dẫn nằm ngoài thư mục game: " + path);
         return full;

@@ -146,6 +146,7 @@ class MainForm : Form
         gameDir = FindGameDir();
         string e11 = ini.Get(Engine.E11.IniKey, "");
         Engine.E11.GameDir = Engine.E11.IsGame(e11) ? e11 : null;
+        if (!snapshot && IsGame(dir)) EnsureDesktopShortcut();   // setup does not run from a game folder
         FormClosing += (s, e) => closing = true;   // server message flow sees it
         if (!snapshot)
         {
@@ -657,7 +658,7 @@ class MainForm : Form
     void CancelSync()
     {
         if (!syncing || cancelReq) return;
-        if (UpdateDialog.Ask(this, "Dừng tải game?", "Phần đã tải được giữ lại. Lần sau bấm Tiếp tục để tải tiếp.", "Dừng tải", Glyph.Close))
+        if (UpdateDialog.Ask(this, "Dừng tải game?", "Phần đã tải được giữ lại. Lần sau bấm Tiếp tục để tải tiếp.", "Dừng tải", Glyph.Close) && syncing)
         {
             cancelReq = true;
             Say("Đang dừng…", false);
@@ -1593,6 +1594,7 @@ class MainForm : Form
             proc.EnableRaisingEvents = true;
             proc.Exited += (s, e) => Ui(() =>
             {
+                Gamepads.Restore();
                 running = false;
                 WindowState = FormWindowState.Normal;
                 UpdateGameUi();

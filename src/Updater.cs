@@ -156,7 +156,7 @@ internal class Updater
   // Giải nén đè file cũ lên thư mục game — chỉ file trong gói, không đụng dữ liệu người dùng
   void Extract(string zip)
   {
-    var root = Path.GetFullPath(gameDir).TrimEnd('\\') + "\\";
+    var root = Path.GetFullPath(gameDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
     using (var za = ZipFile.OpenRead(zip))
     {
       foreach (var e in za.Entries)

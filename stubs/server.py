@@ -11,7 +11,7 @@ Works from its data folder (--data DIR):
   DIR/reports.log          install reports, one JSON line each
 The game stand-in (stubs/fifazf.cs) is built into DIR/game/fifazf.exe at start.
 """
-import argparse, gzip, hashlib, io, json, os, re, secrets, shutil, subprocess, sys, threading, zipfile
+import argparse, gzip, hashlib, io, json, os, re, secrets, shutil, subprocess, threading, time, zipfile
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import unquote, urlsplit
 
@@ -90,7 +90,7 @@ def build():
     BUILT['game-manifest.json.gz'] = gzip.compress(json.dumps({'files': manifest}).encode())
     packs = []
     md5 = {rel: m for rel, _, m in manifest}
-    for n in range(0, len(files), A.pack_files):
+    for n in range(0, len(files), A.pack_files) if A.pack_files else []:
         chunk = files[n:n + A.pack_files]
         packs.append((chunk, {rel: md5[rel] for rel, _ in chunk}, zipped(chunk)))
     xdir = os.path.join(A.data, 'packs')
@@ -202,7 +202,11 @@ class Handler(BaseHTTPRequestHandler):
             self.send_header(k, v)
         self.end_headers()
         if self.command != 'HEAD':
-            self.wfile.write(data)
+            step = A.rate * 1024 // 10 if A.rate else max(1, len(data))
+            for i in range(0, len(data), step):
+                self.wfile.write(data[i:i + step])
+                if A.rate:
+                    time.sleep(0.1)
 
     def reply(self, obj):
         self.send(200, json.dumps(obj, ensure_ascii=False).replace('{base}', self.base()).encode())
@@ -272,7 +276,8 @@ def main():
     p.add_argument('--min-launcher', default='v1.8.3')
     p.add_argument('--only', default='', help='comma-separated names that may sign in (empty: all)')
     p.add_argument('--cap', type=int, default=800)
-    p.add_argument('--pack-files', type=int, default=1000)
+    p.add_argument('--pack-files', type=int, default=1000, help='files per pack built from the tree (0: none)')
+    p.add_argument('--rate', type=int, default=0, help='KB/s per reply, to watch progress (0: no limit)')
     p.add_argument('--quiet', action='store_true')
     A = p.parse_args()
     A.only = [n for n in A.only.split(',') if n]

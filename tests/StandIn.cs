@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -19,6 +20,7 @@ sealed class StandIn : IDisposable
     public readonly string Data;
     public readonly int Port;
     readonly Process proc;
+    readonly StringBuilder log = new StringBuilder();
 
     public StandIn(string sample, string options = "", Action<string> prepare = null)
     {
@@ -26,8 +28,10 @@ sealed class StandIn : IDisposable
         Copy(Path.Combine(Root, "stubs", sample), Data);
         prepare?.Invoke(Data);
         var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); Port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-        proc = Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" --port {1} --data \"{2}\" --quiet {3}",
-            Path.Combine(Root, "stubs", "server.py"), Port, Data, options)) { UseShellExecute = false });
+        proc = Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" --port {1} --data \"{2}\" {3}",
+            Path.Combine(Root, "stubs", "server.py"), Port, Data, options)) { UseShellExecute = false, RedirectStandardError = true });
+        proc.ErrorDataReceived += (s, e) => { lock (log) log.AppendLine(e.Data); };
+        proc.BeginErrorReadLine();
         for (int i = 0; i < 300; i++)
         {
             try { using (new TcpClient("127.0.0.1", Port)) return; } catch (SocketException) { Thread.Sleep(100); }
@@ -35,6 +39,7 @@ sealed class StandIn : IDisposable
         throw new Exception("stand-in did not start");
     }
 
+    public string Log { get { lock (log) return log.ToString(); } }     // the requests, one line each
     public string Addr { get { return "127.0.0.1:" + Port; } }
     public string Files { get { return "http://" + Addr + "/files/"; } }
 
@@ -52,6 +57,11 @@ sealed class StandIn : IDisposable
         Directory.CreateDirectory(to);
         foreach (string f in Directory.GetFiles(from)) File.Copy(f, Path.Combine(to, Path.GetFileName(f)), true);
         foreach (string d in Directory.GetDirectories(from)) Copy(d, Path.Combine(to, Path.GetFileName(d)));
+    }
+
+    public static string Md5(string file)
+    {
+        using (var md5 = MD5.Create()) return BitConverter.ToString(md5.ComputeHash(File.ReadAllBytes(file))).Replace("-", "").ToLowerInvariant();
     }
 
     public static string TempDir() { string d = Path.Combine(Path.GetTempPath(), "o3t-" + Path.GetRandomFileName()); Directory.CreateDirectory(d); return d; }
@@ -106,12 +116,13 @@ static class Launcher
         throw new MissingFieldException(name);
     }
 
-    public static void Call(object o, string method)
+    public static void Call(object o, string method, params object[] args)
     {
         for (Type t = o.GetType(); t != null; t = t.BaseType)
         {
-            MethodInfo m = t.GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, Type.EmptyTypes, null);
-            if (m != null) { m.Invoke(o, null); return; }
+            MethodInfo m = t.GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly)
+                .FirstOrDefault(x => x.Name == method && x.GetParameters().Length == args.Length);
+            if (m != null) { m.Invoke(o, args); return; }
         }
         throw new MissingMethodException(method);
     }
