@@ -201,12 +201,11 @@ class Handler(BaseHTTPRequestHandler):
         for k, v in extra:
             self.send_header(k, v)
         self.end_headers()
-        if self.command != 'HEAD':
-            step = A.rate * 1024 // 10 if A.rate else max(1, len(data))
-            for i in range(0, len(data), step):
-                self.wfile.write(data[i:i + step])
-                if A.rate:
-                    time.sleep(0.1)
+        step = A.rate * 1024 // 10 if A.rate else max(1, len(data))
+        for i in range(0, len(data), step):
+            self.wfile.write(data[i:i + step])
+            if A.rate:
+                time.sleep(0.1)
 
     def reply(self, obj):
         self.send(200, json.dumps(obj, ensure_ascii=False).replace('{base}', self.base()).encode())
@@ -248,8 +247,6 @@ class Handler(BaseHTTPRequestHandler):
         if got is None:
             return self.send(404, b'{}')
         self.ranged(got)
-
-    do_HEAD = do_GET
 
     def file(self, full):
         if not os.path.isfile(full):
