@@ -20,7 +20,7 @@ class Engine
 
     Engine(string title, bool is14, string addr, string files, string iniKey, string folder, int needGb, string region)
     {
-        Title = title; Is14 = is14; GameAddr = addr; Api = "http://" + addr; Files = files ?? Api + "/files/";
+        Title = title; Is14 = is14; GameAddr = addr; Api = "https://" + addr; Files = files ?? Api + "/files/";
         IniKey = iniKey; Folder = folder; NeedGb = needGb; Region = region;
     }
 

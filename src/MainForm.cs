@@ -118,8 +118,8 @@ class MainForm : Form
         dir = AppDomain.CurrentDomain.BaseDirectory;
         ini = new Settings(Program.SettingsFile(dir));
         string server = ini.Get("server", ""), server11 = ini.Get("server11", "");
-        if (server != "") { Engine.E14.GameAddr = server; Engine.E14.Api = Api.Base = "http://" + server; }
-        if (server11 != "") { Engine.E11.GameAddr = server11; Engine.E11.Api = "http://" + server11; Engine.E11.Files = "http://" + server11 + "/files/"; }
+        if (server != "") { Engine.E14.GameAddr = server; Engine.E14.Api = Api.Base = "https://" + server; }
+        if (server11 != "") { Engine.E11.GameAddr = server11; Engine.E11.Api = "https://" + server11; Engine.E11.Files = "https://" + server11 + "/files/"; }
         if (ini.Get("home", "") != "") Engine.E14.Files = HomeUrl + "/files/";
         cur = Engine.E14;
         serverAddr = Engine.E14.GameAddr;

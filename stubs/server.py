@@ -9,9 +9,12 @@ Works from its data folder (--data DIR):
   DIR/game/                the game tree: manifest, packs and single files are built from it
   DIR/packs/*.zip          optional extra packs, listed beside the ones built from the tree
   DIR/reports.log          install reports, one JSON line each
+  DIR/cert.pem, key.pem    its self-signed certificate for 127.0.0.1, made with openssl when missing
+                           (a subject of its own, so that Mono's store keeps each): it answers over
+                           HTTPS only, as the launcher asks
 The game stand-in (stubs/fifazf.cs) is built into DIR/game/fifazf.exe at start.
 """
-import argparse, gzip, hashlib, io, json, os, re, secrets, shutil, subprocess, threading, time, zipfile
+import argparse, gzip, hashlib, io, json, os, re, secrets, shutil, ssl, subprocess, threading, time, zipfile
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import unquote, urlsplit
 
@@ -59,6 +62,16 @@ def build_game_exe():
     exe, src = os.path.join(game, 'fifazf.exe'), os.path.join(HERE, 'fifazf.cs')
     if not os.path.exists(exe) or os.path.getmtime(exe) < os.path.getmtime(src):
         subprocess.run(['mcs', '-nologo', '-out:' + exe, src], check=True)
+
+
+def make_cert():
+    cert, key = os.path.join(A.data, 'cert.pem'), os.path.join(A.data, 'key.pem')
+    if not os.path.exists(cert):
+        subprocess.run(['openssl', 'req', '-x509', '-newkey', 'rsa:2048', '-nodes', '-days', '3650', '-subj', '/CN=127.0.0.1/O=stand-in ' + secrets.token_hex(4),
+                        '-addext', 'subjectAltName=IP:127.0.0.1', '-keyout', key, '-out', cert], check=True, capture_output=True)
+    ctx = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+    ctx.load_cert_chain(cert, key)
+    return ctx
 
 
 def build():
@@ -211,7 +224,7 @@ class Handler(BaseHTTPRequestHandler):
         self.send(200, json.dumps(obj, ensure_ascii=False).replace('{base}', self.base()).encode())
 
     def base(self):
-        return 'http://%s/files/' % (self.headers.get('Host') or '127.0.0.1:%d' % A.port)
+        return 'https://%s/files/' % (self.headers.get('Host') or '127.0.0.1:%d' % A.port)
 
     def do_POST(self):
         path = urlsplit(self.path).path
@@ -278,10 +291,12 @@ def main():
     p.add_argument('--quiet', action='store_true')
     A = p.parse_args()
     A.only = [n for n in A.only.split(',') if n]
+    tls = make_cert()
     build_game_exe()
     build()
     srv = ThreadingHTTPServer(('127.0.0.1', A.port), Handler)
-    print('stand-in server on 127.0.0.1:%d, data %s' % (A.port, A.data), flush=True)
+    srv.socket = tls.wrap_socket(srv.socket, server_side=True, do_handshake_on_connect=False)
+    print('stand-in server on https://127.0.0.1:%d, data %s' % (A.port, A.data), flush=True)
     srv.serve_forever()
 
 

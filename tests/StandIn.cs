@@ -1,11 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -21,6 +24,7 @@ sealed class StandIn : IDisposable
     public readonly int Port;
     readonly Process proc;
     readonly StringBuilder log = new StringBuilder();
+    static readonly HashSet<string> certs = new HashSet<string>();
 
     public StandIn(string sample, string options = "", Action<string> prepare = null)
     {
@@ -34,14 +38,21 @@ sealed class StandIn : IDisposable
         proc.BeginErrorReadLine();
         for (int i = 0; i < 300; i++)
         {
-            try { using (new TcpClient("127.0.0.1", Port)) return; } catch (SocketException) { Thread.Sleep(100); }
+            try { using (new TcpClient("127.0.0.1", Port)) { Trust(); return; } } catch (SocketException) { Thread.Sleep(100); }
         }
         throw new Exception("stand-in did not start");
     }
 
+    // The launcher asks for HTTPS: the tests trust each stand-in's own certificate, as stubs/run has Mono do.
+    void Trust()
+    {
+        lock (certs) certs.Add(new X509Certificate2(Path.Combine(Data, "cert.pem")).GetCertHashString());
+        ServicePointManager.ServerCertificateValidationCallback = (o, c, chain, e) => e == SslPolicyErrors.None || certs.Contains(c.GetCertHashString());
+    }
+
     public string Log { get { lock (log) return log.ToString(); } }     // the requests, one line each
     public string Addr { get { return "127.0.0.1:" + Port; } }
-    public string Files { get { return "http://" + Addr + "/files/"; } }
+    public string Files { get { return "https://" + Addr + "/files/"; } }
 
     public void Dispose() { try { proc.Kill(); proc.WaitForExit(); Directory.Delete(Data, true); } catch { } }
 
@@ -75,7 +86,7 @@ static class Launcher
     public static void Settings(StandIn s14, StandIn s11 = null, string user = null, string password = null, params string[] more)
     {
         var sb = new StringBuilder();
-        sb.AppendLine("server=" + s14.Addr).AppendLine("home=http://" + s14.Addr);
+        sb.AppendLine("server=" + s14.Addr).AppendLine("home=https://" + s14.Addr);
         if (s11 != null) sb.AppendLine("server11=" + s11.Addr);
         if (user != null) sb.AppendLine("username=" + user).AppendLine("password=" + Convert.ToBase64String(
             ProtectedData.Protect(Encoding.UTF8.GetBytes(password), null, DataProtectionScope.CurrentUser)));
