@@ -182,7 +182,8 @@ static class GameSync
             int ok = 0, bad = 0;
             foreach (string path in done) {
                 string mine = Path.Combine(dir, path.Replace('/', '\\'));
-                if (Md5Of(mine) == byPath[path].Md5) ok++; else bad++;
+                Item want;
+                if (byPath.TryGetValue(path, out want) && File.Exists(mine) && Md5Of(mine) == want.Md5) ok++; else bad++;
             }
             sb.AppendLine("fetched " + use.Count + " pack(s), " + (use.Sum(p => p.Size) >> 20) + " MB in " + sec.ToString("0") + " s; files ok " + ok + ", bad " + bad + "; still missing " + left.Count);
         } catch (System.Exception x) { sb.AppendLine("ERROR " + x); }
@@ -221,7 +222,7 @@ static class GameSync
     public static List<Item> Missing(string dir, List<Item> m, bool deep, Action<int, int> progress, Func<bool> stop)
     {
         var todo = new List<Item>();
-        int done = 0, lastTick = 0;
+        int done = 0, lastTick = Environment.TickCount - 1000;
         foreach (var it in m) {
             if (stop()) throw new System.Exception("đã dừng");
             done++;
@@ -248,7 +249,7 @@ static class GameSync
         // Allow more connections per host than the 6 worker threads, so none of them waits on the
         // pool.
         ServicePointManager.DefaultConnectionLimit = 12;
-        int next = -1, files = 0, lastTick = 0;
+        int next = -1, files = 0, lastTick = Environment.TickCount - 1000;
         long got = 0;
         System.Exception fail = null;
         var threads = new List<Thread>();

@@ -1601,13 +1601,13 @@ class MainForm : Form
                 Say("Game đã thoát.", false);
             });
         }
-        catch
+        catch (Exception ex)
         {
             checking = false;
             busy = null;
             running = false;
             UpdateGameUi();
-            Say("Không kết nối được máy chủ. Kiểm tra mạng rồi thử lại.", true);
+            Say(ex is WebException ? "Không kết nối được máy chủ. Kiểm tra mạng rồi thử lại." : "Không chạy được game: " + ex.Message, true);
         }
     }
 

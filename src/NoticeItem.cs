@@ -48,7 +48,7 @@ internal class NoticeItem : Control {
         bool important = t=="important" || t=="quan trọng";
         if (important)                                     { disp="QUAN TRỌNG"; tc=Color.FromArgb(255,120,120); tb=Color.FromArgb(78,26,28); }
         else if (t=="maintenance" || t=="bảo trì")            { disp="BẢO TRÌ"; tc=Color.FromArgb(111,181,255); tb=Color.FromArgb(25,46,54); }
-        else if (t=="event")                                  { disp="SỰ KIỆN"; tc=Theme.Accent; tb=Color.FromArgb(21,51,34); }
+        else if (t=="event" || t=="sự kiện")                  { disp="SỰ KIỆN"; tc=Theme.Accent; tb=Color.FromArgb(21,51,34); }
         else                                                  { disp="CẬP NHẬT"; tc=Color.FromArgb(240,163,92); tb=Color.FromArgb(47,46,31); }  // update / default
         using (Font f = Theme.F(600, 11f)) {
             float cw = Theme.SpacedWidth(g, disp, f, 1); RectangleF cr = new RectangleF(Pad, 12, cw+16, 20);

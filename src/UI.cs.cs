@@ -102,7 +102,7 @@ class GameItem : Control {
         }
         using (Font fTag = Theme.F(600, 9)) {
             // Centres the letter-spaced tag inside the 64-pixel chip that starts at x = 10.
-            float tagWidth=Theme.SpacedWidth(g,"ENGINE",fTag,1.5f);Theme.Spaced(g,"ENGINE",Theme.F(600,9),Theme.Muted,10+(64-tagWidth)/2,25,1.5f);
+            float tagWidth=Theme.SpacedWidth(g,"ENGINE",fTag,1.5f);Theme.Spaced(g,"ENGINE",fTag,Theme.Muted,10+(64-tagWidth)/2,25,1.5f);
         }
         using (Font f = Theme.F(800, 24))
             TextRenderer.DrawText(g, Num, f, new Rectangle(10, 36, 64, 30),
@@ -182,7 +182,7 @@ class NewsCard : Control {
         if (kind != "") {
             // The badge is 16 pixels wider than the spaced text, which starts 8 pixels inside it
             // at x = 22.
-            using(Font f=Theme.F(600,11)){txt=kind;float w=Theme.SpacedWidth(g,txt,f,1);RectangleF r=new RectangleF(14,12,w+16,20);using(GraphicsPath p=Theme.Round(r,6))using(SolidBrush br=new SolidBrush(bc))g.FillPath(br,p);Theme.Spaced(g,txt,Theme.F(600,11),tc,22,15,1);}
+            using(Font f=Theme.F(600,11)){txt=kind;float w=Theme.SpacedWidth(g,txt,f,1);RectangleF r=new RectangleF(14,12,w+16,20);using(GraphicsPath p=Theme.Round(r,6))using(SolidBrush br=new SolidBrush(bc))g.FillPath(br,p);Theme.Spaced(g,txt,f,tc,22,15,1);}
         }
 
         using (Font f = Theme.F(400, 12))

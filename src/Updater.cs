@@ -132,7 +132,7 @@ internal class Updater
     using (var sha = SHA256.Create())
     {
       long total = resp.ContentLength, got = 0;
-      int tick = 0;
+      int tick = Environment.TickCount - 1000;
       var buf = new byte[65536];
       int n;
       while ((n = src.Read(buf, 0, buf.Length)) > 0)
