@@ -263,7 +263,7 @@ static class GameSync
                     if (i >= todo.Count) break;
                     for (int attempt = 1; ; attempt++) {
                         long mine = 0; // byte đã cộng vào got trong lần này (để hủy được khi lỗi/dừng)
-                        try { One(dir, todo[i], n => { mine += n; Interlocked.Add(ref got, n); }); break; }
+                        try { FetchOne(dir, todo[i], n => { mine += n; Interlocked.Add(ref got, n); }); break; }
                         catch (System.Exception x) {
                             // Take back this attempt's bytes, so a retry or a failure does not
                             // count them twice in `got`.
@@ -302,7 +302,7 @@ static class GameSync
         return full;
     }
 
-    static void One(string dir, Item it, Action<long> add)
+    static void FetchOne(string dir, Item it, Action<long> add)
     {
         string full = InDir(dir, it.Path);
         string part = full + ".part";
@@ -377,17 +377,17 @@ static class GameSync
             var it = Manifest().First(i => i.Path == path);
             long got = 0;
             var t0 = DateTime.UtcNow;
-            One(dir, it, k => got += k);
+            FetchOne(dir, it, k => got += k);
             sb.AppendLine("full: " + got + " bytes in " + (DateTime.UtcNow - t0).TotalSeconds.ToString("0.0") + " s, md5 ok");
             string file = Path.Combine(dir, it.Path.Replace('/', '\\'));
             var all = File.ReadAllBytes(file);
-            // Leave half the file as .part and delete the full file, so the next call to One has
+            // Leave half the file as .part and delete the full file, so the next call to FetchOne has
             // to resume.
             File.WriteAllBytes(file + ".part", all.Take(all.Length / 2).ToArray());
             File.Delete(file);
             got = 0;
             t0 = DateTime.UtcNow;
-            One(dir, it, k => got += k);
+            FetchOne(dir, it, k => got += k);
             sb.AppendLine("resumed from " + (all.Length / 2) + ": counted " + got + " bytes in " + (DateTime.UtcNow - t0).TotalSeconds.ToString("0.0") + " s, md5 ok, file " + new FileInfo(file).Length + " bytes");
         } catch (System.Exception x) { sb.AppendLine("ERROR " + x.Message); }
         File.WriteAllText(Path.Combine(dir, "fetchtest.txt"), sb.ToString(), Encoding.UTF8);

@@ -39,7 +39,7 @@ class MainForm : Form
     // Login page controls
     Field user, pass;
     CheckRow remember;
-    PillButton play;
+    PillButton loginBtn;
     Label status;
     Label langBtn;
     readonly List<Control> loginView = new List<Control>();
@@ -209,12 +209,12 @@ class MainForm : Form
             "Tính năng lấy lại mật khẩu qua email sắp ra mắt. Trong lúc chờ, nhắn quản trị viên trong nhóm cộng đồng để được hỗ trợ.", "Đã hiểu");
         Add(remember);
 
-        play = new PillButton("Đăng nhập")
+        loginBtn = new PillButton("Đăng nhập")
         {
             Location = new Point(X, 432), Size = new Size(284, 54), Font = Theme.F(700, 17),
         };
-        play.Click += (s, e) => DoLogin();
-        Add(play);
+        loginBtn.Click += (s, e) => DoLogin();
+        Add(loginBtn);
 
         // Enter submits from either field.
         user.Box.KeyDown += OnEnterKey;
@@ -300,56 +300,56 @@ class MainForm : Form
 
     // ---------- game page ----------
 
-    T G<T>(T c) where T : Control { c.Visible = false; Controls.Add(c); gameView.Add(c); return c; }
+    T AddToGamePage<T>(T c) where T : Control { c.Visible = false; Controls.Add(c); gameView.Add(c); return c; }
 
     void BuildGameView()
     {
-        IconButton min = G(new IconButton(Glyph.Min, Side) { Location = new Point(1024 - 86, 8) });
+        IconButton min = AddToGamePage(new IconButton(Glyph.Min, Side) { Location = new Point(1024 - 86, 8) });
         min.Click += (s, e) => WindowState = FormWindowState.Minimized;
-        IconButton close = G(new IconButton(Glyph.Close, Side) { Location = new Point(1024 - 46, 8) });
+        IconButton close = AddToGamePage(new IconButton(Glyph.Close, Side) { Location = new Point(1024 - 46, 8) });
         close.Click += (s, e) => Close();
 
-        nameLbl = G(new Label
+        nameLbl = AddToGamePage(new Label
         {
             Font = Theme.F(700, 17), ForeColor = Theme.Fg, AutoSize = true,
             Location = new Point(808, 76), BackColor = Side,
         });
-        onlineLbl = G(new Label
+        onlineLbl = AddToGamePage(new Label
         {
             Text = "●  Trực tuyến", Font = Theme.F(500, 12), ForeColor = Theme.Accent,
             AutoSize = true, Location = new Point(808, 103), BackColor = Side,
         });
-        badge = G(new MailBadge(Side));
+        badge = AddToGamePage(new MailBadge(Side));
         badge.Click += (s, e) => ShowAccount();
         nameLbl.Cursor = Cursors.Hand;
         nameLbl.Click += (s, e) => ShowAccount();
 
-        g11 = G(new GameItem("11", "Engine11", Side) { Location = new Point(734, 194), Dim = true });
+        g11 = AddToGamePage(new GameItem("11", "Engine11", Side) { Location = new Point(734, 194), Dim = true });
         g11.Set("Coming soon", Theme.Dim);
-        g14 = G(new GameItem("14", "Engine14", Side) { Location = new Point(734, 286) });
+        g14 = AddToGamePage(new GameItem("14", "Engine14", Side) { Location = new Point(734, 286) });
         g11.Click += (s, e) => Choose("11");
         g14.Click += (s, e) => Choose("14");
 
-        IconButton gear = G(new IconButton(Glyph.Gear, Side) { Location = new Point(736, 608), Size = new Size(40, 40) });
+        IconButton gear = AddToGamePage(new IconButton(Glyph.Gear, Side) { Location = new Point(736, 608), Size = new Size(40, 40) });
         gear.Click += (s, e) => GearMenu(gear);
-        IconButton logout = G(new IconButton(Glyph.Logout, Side) { Location = new Point(778, 608), Size = new Size(40, 40) });
+        IconButton logout = AddToGamePage(new IconButton(Glyph.Logout, Side) { Location = new Point(778, 608), Size = new Size(40, 40) });
         logout.Click += (s, e) => Logout();
         ToolTip tip = new ToolTip();
         tip.SetToolTip(gear, "Cài đặt");
         tip.SetToolTip(logout, "Đăng xuất");
 
-        Label ver = G(new Label
+        Label ver = AddToGamePage(new Label
         {
             Text = "Launcher v1.8.3", ForeColor = Theme.Faint, AutoSize = true,
             BackColor = Side, Font = Theme.F(400, 12),
         });
         ver.Location = new Point(1012 - ver.PreferredWidth, 620);
 
-        bell = G(new BellChip { Location = new Point(656, 21) });
+        bell = AddToGamePage(new BellChip { Location = new Point(656, 21) });
         bell.Click += (s, e) => ShowNotices();
         new ToolTip().SetToolTip(bell, "Thông báo");
 
-        Label all = G(new Label
+        Label all = AddToGamePage(new Label
         {
             Text = "Xem tất cả  ›", ForeColor = Theme.Body, AutoSize = true,
             BackColor = Theme.Bg, Font = Theme.F(400, 13), Cursor = Cursors.Hand,
@@ -365,11 +365,11 @@ class MainForm : Form
             NewsCard c = new NewsCard();
             c.Location = new Point(28 + (i % 2) * (CardW + 10), i < 2 ? 312 : 414);
             c.Size = new Size(CardW, 92);
-            cards[i] = G(c);
+            cards[i] = AddToGamePage(c);
             c.Click += (s, e) => { if (c.Url != "") Open(c.Url); };
         }
 
-        msgLbl = G(new Label
+        msgLbl = AddToGamePage(new Label
         {
             Location = new Point(28, 516), Size = new Size(672, 48),
             ForeColor = Theme.Dim, BackColor = Theme.Bg, Font = Theme.F(400, 12),
@@ -377,16 +377,16 @@ class MainForm : Form
         });
 
         int x = 28;
-        homeBtn = G(SmallBtn("Trang chủ", ref x));
+        homeBtn = AddToGamePage(SmallBtn("Trang chủ", ref x));
         homeBtn.Click += (s, e) => Open(HomeUrl);
-        forumBtn = G(SmallBtn("Diễn đàn", ref x));
+        forumBtn = AddToGamePage(SmallBtn("Diễn đàn", ref x));
         forumBtn.Click += (s, e) => Open(ForumUrl);
-        folderBtn = G(SmallBtn("Thư mục", ref x));
+        folderBtn = AddToGamePage(SmallBtn("Thư mục", ref x));
         folderBtn.Click += (s, e) => { if (syncing) CancelSync(); else FolderMenu(folderBtn); };
 
         stateLbl = new Label();      // not shown; the self-test reads their text
         detailLbl = new Label();
-        bigBtn = G(new PillButton("")
+        bigBtn = AddToGamePage(new PillButton("")
         {
             Location = new Point(x + 4, 588), Size = new Size(700 - x - 4, 48),
             BackColor = Theme.Bg, Font = Theme.F(700, 16),
@@ -692,14 +692,14 @@ class MainForm : Form
                 object o;
                 if (d.TryGetValue("news", out o) && o is System.Collections.ArrayList)
                     foreach (Dictionary<string, object> it in ((System.Collections.ArrayList)o).OfType<Dictionary<string, object>>())
-                        list.Add(new[] { S(it, "title"), S(it, "date"), S(it, "url"), S(it, "tag"), S(it, "body") });
+                        list.Add(new[] { Str(it, "title"), Str(it, "date"), Str(it, "url"), Str(it, "tag"), Str(it, "body") });
                 if (d.TryGetValue("notices", out o) && o is System.Collections.ArrayList)
                     foreach (Dictionary<string, object> it in ((System.Collections.ArrayList)o).OfType<Dictionary<string, object>>())
-                        note.Add(new[] { S(it, "id"), S(it, "date"), S(it, "tag"), S(it, "title"), S(it, "body"), S(it, "url") });
+                        note.Add(new[] { Str(it, "id"), Str(it, "date"), Str(it, "tag"), Str(it, "title"), Str(it, "body"), Str(it, "url") });
                 if (d.TryGetValue("banner", out o) && o is Dictionary<string, object>)
                 {
                     Dictionary<string, object> b = (Dictionary<string, object>)o;
-                    ban = new[] { S(b, "title"), S(b, "time"), S(b, "url") };
+                    ban = new[] { Str(b, "title"), Str(b, "time"), Str(b, "url") };
                 }
             }
             catch { }
@@ -742,7 +742,7 @@ class MainForm : Form
         panel.Show(this);
     }
 
-    static string S(Dictionary<string, object> d, string k) { object o; return d.TryGetValue(k, out o) && o != null ? o.ToString() : ""; }
+    static string Str(Dictionary<string, object> d, string k) { object o; return d.TryGetValue(k, out o) && o != null ? o.ToString() : ""; }
 
     void FillNews()
     {
@@ -915,7 +915,7 @@ class MainForm : Form
     void RunLauncherUpdate()
     {
         Say("Đang tải launcher mới…", false);
-        if (!inGame) { play.Enabled = false; play.Text = "Đang cập nhật…"; }
+        if (!inGame) { loginBtn.Enabled = false; loginBtn.Text = "Đang cập nhật…"; }
         new Thread(() =>
         {
             bool restart = false; string err = null;
@@ -939,8 +939,8 @@ class MainForm : Form
         if (name == "" || pw == "") { Say("Nhập tên đăng nhập và mật khẩu.", true); return; }
 
         loggingIn = true;
-        play.Enabled = false;
-        play.Text = "Đang đăng nhập…";
+        loginBtn.Enabled = false;
+        loginBtn.Text = "Đang đăng nhập…";
 
         new Thread(() =>
         {
@@ -1035,8 +1035,8 @@ class MainForm : Form
 
     void ResetLogin()
     {
-        play.Enabled = true;
-        play.Text = "Đăng nhập";
+        loginBtn.Enabled = true;
+        loginBtn.Text = "Đăng nhập";
     }
 
     static string Mb(long bytes) { return Math.Max(1, bytes >> 20) + " MB"; }
@@ -1471,7 +1471,7 @@ class MainForm : Form
             if (button != null)
             {
                 busy = button;
-                if (!inGame && !play.Enabled) play.Text = button;
+                if (!inGame && !loginBtn.Enabled) loginBtn.Text = button;
             }
             if (text != null) Say(text, false);
             Match pct = button == null ? null : Regex.Match(button, @"(\d+)%");
