@@ -52,10 +52,10 @@ static class GameSync
             foreach (Dictionary<string, object> p in (System.Collections.ArrayList)o["packs"])
                 list.Add(new Pack {
                     Url = (string)p["url"], Sha256 = (string)p["sha256"],
-                    Size = System.Convert.ToInt64(p["size"]),
+                    Size = Convert.ToInt64(p["size"]),
                     Files = ((Dictionary<string, object>)p["files"]).ToDictionary(kv => kv.Key, kv => (string)kv.Value) });
             return list;
-        } catch (System.Exception) { return null; }
+        } catch (Exception) { return null; }
     }
 
     // Lập kế hoạch: chọn các gói cần dùng + những file còn lại tải lẻ.
@@ -91,7 +91,7 @@ static class GameSync
                         // this attempt. `mine` restarts at 0 on each retry.
                         DownloadTo(pk.Url, tmp, pk.Sha256, k => { mine += k; progress(done + mine, n + 1, use.Count); }, stop);
                         break; // tải thành công
-                    } catch (System.Exception) {
+                    } catch (Exception) {
                         // Up to 5 attempts, with waits of 3, 6, 9 and 12 s. The cap of 15 s is
                         // never reached within 5 attempts.
                         if (attempt >= 5 || stop()) throw;
@@ -123,7 +123,7 @@ static class GameSync
                         // Removed from `need` only after a successful extract. What remains
                         // becomes the return value.
                         need.Remove(ent.FullName);
-                        if (stop()) throw new System.Exception("đã dừng");
+                        if (stop()) throw new Exception("đã dừng");
                     }
                 // Delete each pack before the next one, so at most one pack sits on disk at a
                 // time.
@@ -132,10 +132,9 @@ static class GameSync
             }
         } finally {
             // Also cleans up after a failed download, a checksum error or a stop.
-            try { if (File.Exists(tmp)) File.Delete(tmp); } catch (System.Exception) { }
+            try { if (File.Exists(tmp)) File.Delete(tmp); } catch (Exception) { }
         }
-        var remaining = todo.Where(i => need.ContainsKey(i.Path)).ToList();
-        return remaining;
+        return todo.Where(i => need.ContainsKey(i.Path)).ToList();
     }
 
     // Tải một gói về file tạm, kiểm SHA256 trong lúc tải (gói rất lớn, không dựng trong RAM).
@@ -150,13 +149,13 @@ static class GameSync
             var buf = new byte[1 << 20]; int k;
             while ((k = stream.Read(buf, 0, buf.Length)) > 0) {
                 // Checked once per 1 MB read, so a stop can lag by one block or by a stalled read.
-                if (stop()) throw new System.Exception("đã dừng");
+                if (stop()) throw new Exception("đã dừng");
                 fs.Write(buf, 0, k); sha.TransformBlock(buf, 0, k, null, 0); add(k);
             }
             // A zero-length final block closes the hash after the streamed blocks.
             sha.TransformFinalBlock(buf, 0, 0);
             string got = BitConverter.ToString(sha.Hash).Replace("-", "").ToLowerInvariant();
-            if (got != sha256.ToLowerInvariant()) throw new System.Exception("gói tải về bị lỗi, thử lại");
+            if (got != sha256.ToLowerInvariant()) throw new Exception("gói tải về bị lỗi, thử lại");
         }
     }
 
@@ -186,7 +185,7 @@ static class GameSync
                 if (byPath.TryGetValue(path, out want) && File.Exists(mine) && Md5Of(mine) == want.Md5) ok++; else bad++;
             }
             sb.AppendLine("fetched " + use.Count + " pack(s), " + (use.Sum(p => p.Size) >> 20) + " MB in " + sec.ToString("0") + " s; files ok " + ok + ", bad " + bad + "; still missing " + left.Count);
-        } catch (System.Exception x) { sb.AppendLine("ERROR " + x); }
+        } catch (Exception x) { sb.AppendLine("ERROR " + x); }
         File.WriteAllText(Path.Combine(dir, "packtest.txt"), sb.ToString(), Encoding.UTF8);
     }
 
@@ -207,7 +206,7 @@ static class GameSync
         var list = new List<Item>();
         // Each entry is an array of [path, size, md5].
         foreach (System.Collections.ArrayList f in (System.Collections.ArrayList)o["files"])
-            list.Add(new Item { Path = (string)f[0], Size = System.Convert.ToInt64(f[1]), Md5 = (string)f[2] });
+            list.Add(new Item { Path = (string)f[0], Size = Convert.ToInt64(f[1]), Md5 = (string)f[2] });
         return list;
     }
 
@@ -224,7 +223,7 @@ static class GameSync
         var todo = new List<Item>();
         int done = 0, lastTick = Environment.TickCount - 1000;
         foreach (var it in m) {
-            if (stop()) throw new System.Exception("đã dừng");
+            if (stop()) throw new Exception("đã dừng");
             done++;
             string full = Path.Combine(dir, it.Path.Replace('/', '\\'));
             var fi = new FileInfo(full);
@@ -251,7 +250,7 @@ static class GameSync
         ServicePointManager.DefaultConnectionLimit = 12;
         int next = -1, files = 0, lastTick = Environment.TickCount - 1000;
         long got = 0;
-        System.Exception fail = null;
+        Exception fail = null;
         var threads = new List<Thread>();
         for (int t = 0; t < 6; t++) {
             var th = new Thread(delegate () {
@@ -264,7 +263,7 @@ static class GameSync
                     for (int attempt = 1; ; attempt++) {
                         long mine = 0; // byte đã cộng vào got trong lần này (để hủy được khi lỗi/dừng)
                         try { FetchOne(dir, todo[i], n => { mine += n; Interlocked.Add(ref got, n); }); break; }
-                        catch (System.Exception x) {
+                        catch (Exception x) {
                             // Take back this attempt's bytes, so a retry or a failure does not
                             // count them twice in `got`.
                             Interlocked.Add(ref got, -mine);
@@ -285,8 +284,8 @@ static class GameSync
         // Join with a 500 ms timeout, so progress is still reported about twice a second while
         // workers run.
         while (threads.Any(tt => tt.IsAlive)) { threads.First(tt => tt.IsAlive).Join(500); progress(Interlocked.Read(ref got), files); }
-        if (stop()) throw new System.Exception("đã dừng");
-        if (fail != null) throw new System.Exception((fail is WebException ? "lỗi mạng (" + fail.Message + ")" : fail.Message));
+        if (stop()) throw new Exception("đã dừng");
+        if (fail != null) throw new Exception(fail is WebException ? "lỗi mạng (" + fail.Message + ")" : fail.Message);
         progress(Interlocked.Read(ref got), files);
     }
 
@@ -298,7 +297,7 @@ static class GameSync
         // matching "Game2".
         string root = Path.GetFullPath(string.IsNullOrEmpty(dir) ? "." : dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         if (!Path.GetFullPath(full).StartsWith(root, StringComparison.OrdinalIgnoreCase))
-            throw new System.Exception("đường dẫn nằm ngoài thư mục game: " + path);
+            throw new Exception("đường dẫn nằm ngoài thư mục game: " + path);
         return full;
     }
 
@@ -322,7 +321,7 @@ static class GameSync
         using (MD5 md5 = MD5.Create()) {
             // Resume only when a range was asked for and the server answered 206. A 200 reply
             // carries the whole file, so the .part file is recreated and written from byte zero.
-            bool resumed = have > 0 && resp.StatusCode == System.Net.HttpStatusCode.PartialContent;
+            bool resumed = have > 0 && resp.StatusCode == HttpStatusCode.PartialContent;
             var buf = new byte[1 << 16];
             using (var fs = new FileStream(part, resumed ? FileMode.Open : FileMode.Create, FileAccess.ReadWrite, FileShare.None, 1 << 16)) {
                 if (resumed) {
@@ -344,7 +343,7 @@ static class GameSync
             string got = BitConverter.ToString(md5.Hash).Replace("-", "").ToLowerInvariant();
             // Delete the .part file on a checksum mismatch, so the next attempt starts clean
             // instead of resuming bad data.
-            if (got != it.Md5) { File.Delete(part); throw new System.Exception("file lỗi khi tải: " + it.Path); }
+            if (got != it.Md5) { File.Delete(part); throw new Exception("file lỗi khi tải: " + it.Path); }
         }
         // Clear read-only first. File.Move does not overwrite, so the old file must be gone before
         // the .part file is renamed.
@@ -364,7 +363,7 @@ static class GameSync
             // same time.
             Fetch(dir, new List<Item> { it }, (got, files) => { lock (log) log.AppendLine((DateTime.UtcNow - t0).TotalSeconds.ToString("0.0") + " s  " + (got >> 20) + " MB  files " + files); }, () => false);
             log.AppendLine("done " + (it.Size >> 20) + " MB in " + (DateTime.UtcNow - t0).TotalSeconds.ToString("0.0") + " s");
-        } catch (System.Exception x) { log.AppendLine("ERROR " + x.Message); }
+        } catch (Exception x) { log.AppendLine("ERROR " + x.Message); }
         File.WriteAllText(Path.Combine(dir, "fetchprogress.txt"), log.ToString(), Encoding.UTF8);
     }
 
@@ -389,7 +388,7 @@ static class GameSync
             t0 = DateTime.UtcNow;
             FetchOne(dir, it, k => got += k);
             sb.AppendLine("resumed from " + (all.Length / 2) + ": counted " + got + " bytes in " + (DateTime.UtcNow - t0).TotalSeconds.ToString("0.0") + " s, md5 ok, file " + new FileInfo(file).Length + " bytes");
-        } catch (System.Exception x) { sb.AppendLine("ERROR " + x.Message); }
+        } catch (Exception x) { sb.AppendLine("ERROR " + x.Message); }
         File.WriteAllText(Path.Combine(dir, "fetchtest.txt"), sb.ToString(), Encoding.UTF8);
     }
 }

@@ -1641,15 +1641,15 @@ class MainForm : Form
             string exe = Application.ExecutablePath;
             Type t = Type.GetTypeFromProgID("WScript.Shell");
             object sh = Activator.CreateInstance(t);
-            object sc = t.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod,
+            object sc = t.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod,
                                        null, sh, new object[] { lnk });
             Type s = sc.GetType();
-            s.InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { exe });
-            s.InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { dir.TrimEnd('\\') });
-            s.InvokeMember("Description", System.Reflection.BindingFlags.SetProperty, null, sc,
+            s.InvokeMember("TargetPath", BindingFlags.SetProperty, null, sc, new object[] { exe });
+            s.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, sc, new object[] { dir.TrimEnd('\\') });
+            s.InvokeMember("Description", BindingFlags.SetProperty, null, sc,
                                 new object[] { "O3 Memories Community - đăng nhập và vào game" });
-            s.InvokeMember("IconLocation", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { exe + ",0" });
-            s.InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, sc, null);
+            s.InvokeMember("IconLocation", BindingFlags.SetProperty, null, sc, new object[] { exe + ",0" });
+            s.InvokeMember("Save", BindingFlags.InvokeMethod, null, sc, null);
             ini.Set("shortcut", exe);
             ini.Save();
         }

@@ -26,7 +26,7 @@ internal class NewsPopup : Form {
         this.important = important;
         // size to content
         int bh;
-        using (Font f = Theme.F(400, 13f)) bh = TextRenderer.MeasureText(this.body, f, new System.Drawing.Size(W - Pad*2, 10000), TextFormatFlags.WordBreak|TextFormatFlags.NoPrefix).Height;
+        using (Font f = Theme.F(400, 13f)) bh = TextRenderer.MeasureText(this.body, f, new Size(W - Pad*2, 10000), TextFormatFlags.WordBreak|TextFormatFlags.NoPrefix).Height;
         // Height is 18+36+bh+Pad; bh=40 gives 112.
         Size = new Size(W, 18 + 36 + bh + Pad);
         Point at = card.PointToScreen(Point.Empty);
@@ -45,16 +45,16 @@ internal class NewsPopup : Form {
 
     // renders the popup to a PNG file
     public static void Snapshot(string png, string head, string body) {
-        using (Panel host = new Panel { Size = new System.Drawing.Size(10, 10) })
+        using (Panel host = new Panel { Size = new Size(10, 10) })
         using (NewsPopup popup = new NewsPopup()) {
             popup.head = head; popup.body = body; popup.important = true;
-            int bh; using (Font f = Theme.F(400, 13f)) bh = TextRenderer.MeasureText(body, f, new System.Drawing.Size(W - Pad*2, 10000), TextFormatFlags.NoPrefix|TextFormatFlags.WordBreak).Height;
+            int bh; using (Font f = Theme.F(400, 13f)) bh = TextRenderer.MeasureText(body, f, new Size(W - Pad*2, 10000), TextFormatFlags.NoPrefix|TextFormatFlags.WordBreak).Height;
             popup.Size = new Size(W, 18 + 36 + bh + Pad);
             // Placed far off-screen so it never appears, and DoEvents lets the handle and paint
             // happen before capture.
             popup.Location = new Point(-4000, -4000);
             popup.Show(); Application.DoEvents();
-            using (System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(popup.Width, popup.Height))
+            using (Bitmap bmp = new Bitmap(popup.Width, popup.Height))
             { popup.DrawToBitmap(bmp, new Rectangle(0, 0, popup.Width, popup.Height)); bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png); }
         }
     }

@@ -18,7 +18,7 @@ internal class NoticeItem : Control {
         // Stripping "\r" lets CRLF and LF bodies measure and draw the same.
         body = it[4].Replace("\r", "");
         // A card counts as a link only when a sixth entry exists and is non-empty.
-        link = it.Length > 5 && string.IsNullOrEmpty(it[5])==false;
+        link = it.Length > 5 && !string.IsNullOrEmpty(it[5]);
         SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
         BackColor = Color.FromArgb(14, 23, 18);
         Cursor = link ? Cursors.Hand : Cursors.Default;
@@ -26,8 +26,8 @@ internal class NoticeItem : Control {
         // Measure height with the same WordBreak + NoPrefix flags GDI text is
         // actually drawn with, so card height matches rendered text (no overflow).
         int th, bh;
-        using (Font f = Theme.F(700, 14f)) th = TextRenderer.MeasureText(title, f, new System.Drawing.Size(tw, 1000), TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix).Height;
-        using (Font f = Theme.F(400, 13f)) bh = body == "" ? 0 : TextRenderer.MeasureText(body, f, new System.Drawing.Size(tw, 10000), TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix).Height;
+        using (Font f = Theme.F(700, 14f)) th = TextRenderer.MeasureText(title, f, new Size(tw, 1000), TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix).Height;
+        using (Font f = Theme.F(400, 13f)) bh = body == "" ? 0 : TextRenderer.MeasureText(body, f, new Size(tw, 10000), TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix).Height;
         // Vertical layout is 14 top, 26 tag row, the title, then a 6 gap plus the body, then 16
         // bottom. With th=20 and bh=36 that gives 118; with an empty body the gap is dropped,
         // giving 76.
@@ -64,7 +64,7 @@ internal class NoticeItem : Control {
             Rectangle tr = new Rectangle(Pad, y, Width - Pad*2, 1000);
             // Remeasured with the same width and flags as the constructor, so the title fits the
             // height reserved there.
-            int th = TextRenderer.MeasureText(title, f, new System.Drawing.Size(tr.Width, 1000), TextFormatFlags.WordBreak|TextFormatFlags.NoPrefix).Height;
+            int th = TextRenderer.MeasureText(title, f, new Size(tr.Width, 1000), TextFormatFlags.WordBreak|TextFormatFlags.NoPrefix).Height;
             TextRenderer.DrawText(g, title, f, new Rectangle(tr.X,tr.Y,tr.Width,th), Theme.Fg, TextFormatFlags.WordBreak|TextFormatFlags.NoPrefix);
             y += th + 6;
         }

@@ -169,7 +169,7 @@ class NewsCard : Control {
         }
         if(Important)using(SolidBrush bar=new SolidBrush(Color.FromArgb(232,72,72)))g.FillRectangle(bar,1,14,3,Height-28);
 
-        string kind, txt; Color tc, bc;
+        string kind; Color tc, bc;
         // Important cards take the important badge even when Kind holds the Vietnamese spelling.
         // Any other kind is shown upper-cased, and an empty kind draws no badge.
         switch (Important?"important":Kind) {
@@ -182,7 +182,7 @@ class NewsCard : Control {
         if (kind != "") {
             // The badge is 16 pixels wider than the spaced text, which starts 8 pixels inside it
             // at x = 22.
-            using(Font f=Theme.F(600,11)){txt=kind;float w=Theme.SpacedWidth(g,txt,f,1);RectangleF r=new RectangleF(14,12,w+16,20);using(GraphicsPath p=Theme.Round(r,6))using(SolidBrush br=new SolidBrush(bc))g.FillPath(br,p);Theme.Spaced(g,txt,f,tc,22,15,1);}
+            using(Font f=Theme.F(600,11)){float w=Theme.SpacedWidth(g,kind,f,1);RectangleF r=new RectangleF(14,12,w+16,20);using(GraphicsPath p=Theme.Round(r,6))using(SolidBrush br=new SolidBrush(bc))g.FillPath(br,p);Theme.Spaced(g,kind,f,tc,22,15,1);}
         }
 
         using (Font f = Theme.F(400, 12))

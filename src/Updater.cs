@@ -165,7 +165,7 @@ internal class Updater
         if (!target.StartsWith(root, StringComparison.OrdinalIgnoreCase)) continue; // chống zip-slip
         if (e.Name == "") { Directory.CreateDirectory(target); continue; }
         Directory.CreateDirectory(Path.GetDirectoryName(target));
-        ZipFileExtensions.ExtractToFile(e, target, true);
+        e.ExtractToFile(target, true);
       }
     }
   }

@@ -46,8 +46,7 @@ static class Setup
 
   public static void Start(string exe)
   {
-    var psi = new ProcessStartInfo(exe) { WorkingDirectory = Path.GetDirectoryName(exe), UseShellExecute = false };
-    Process.Start(psi);
+    Process.Start(new ProcessStartInfo(exe) { WorkingDirectory = Path.GetDirectoryName(exe), UseShellExecute = false });
   }
 
   // Phím tắt .lnk — tạo qua WScript.Shell (IDispatch, không cần tham chiếu typelib)
@@ -57,13 +56,13 @@ static class Setup
     Directory.CreateDirectory(Path.GetDirectoryName(lnk));
     var t = Type.GetTypeFromProgID("WScript.Shell");
     var shell = Activator.CreateInstance(t);
-    var sc = t.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
+    var sc = t.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
     var st = sc.GetType();
-    st.InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { Target });
-    st.InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { Dir });
-    st.InvokeMember("Description", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { "O3 Memories Community" });
-    st.InvokeMember("IconLocation", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { Target + ",0" }); // icon nhúng trong .exe
-    st.InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, sc, null);
+    st.InvokeMember("TargetPath", BindingFlags.SetProperty, null, sc, new object[] { Target });
+    st.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, sc, new object[] { Dir });
+    st.InvokeMember("Description", BindingFlags.SetProperty, null, sc, new object[] { "O3 Memories Community" });
+    st.InvokeMember("IconLocation", BindingFlags.SetProperty, null, sc, new object[] { Target + ",0" }); // icon nhúng trong .exe
+    st.InvokeMember("Save", BindingFlags.InvokeMethod, null, sc, null);
   }
 }
 
