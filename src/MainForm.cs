@@ -95,7 +95,7 @@ class MainForm : Form
 
     // Connection pill in the cover art corner.
     string pill = "Đang kết nối…", players = "";
-    Color pillDot = Color.FromArgb(167, 180, 170);
+    Color pillDot = Theme.Label;
     List<string[]> news = new List<string[]>();   // from the website, newest first
     List<string[]> notices = new List<string[]>();
     BellChip bell;
@@ -163,13 +163,13 @@ class MainForm : Form
 
     void BuildLogin()
     {
-        langBtn = TopButton(lang.ToUpper(), new Point(1024 - 10 - 44 * 3, 10), 44);
+        langBtn = TopButton(lang.ToUpper(), new Point(W - 10 - 44 * 3, 10), 44);
         langBtn.Font = Theme.F(700, 13);
         langBtn.Click += (s, e) => { lang = lang == "vi" ? "en" : lang == "en" ? "th" : "vi"; langBtn.Text = lang.ToUpper(); };
 
-        Label min = TopButton("─", new Point(1024 - 10 - 44 * 2, 10), 44);
+        Label min = TopButton("─", new Point(W - 10 - 44 * 2, 10), 44);
         min.Click += (s, e) => WindowState = FormWindowState.Minimized;
-        Label close = TopButton("✕", new Point(1024 - 10 - 44, 10), 44);
+        Label close = TopButton("✕", new Point(W - 10 - 44, 10), 44);
         close.Click += (s, e) => Close();
 
         Add(new Label
@@ -242,7 +242,7 @@ class MainForm : Form
             Text = "v1.8.3", ForeColor = Theme.Faint, AutoSize = true,
             BackColor = Color.Transparent, Font = Theme.F(400, 12),
         };
-        ver.Location = new Point(1024 - 48 - ver.PreferredWidth, 613);
+        ver.Location = new Point(W - 48 - ver.PreferredWidth, 613);
         Add(ver);
         IconButton reload = new IconButton(Glyph.Refresh, Theme.Bg)
         {
@@ -304,9 +304,9 @@ class MainForm : Form
 
     void BuildGameView()
     {
-        IconButton min = AddToGamePage(new IconButton(Glyph.Min, Side) { Location = new Point(1024 - 86, 8) });
+        IconButton min = AddToGamePage(new IconButton(Glyph.Min, Side) { Location = new Point(W - 86, 8) });
         min.Click += (s, e) => WindowState = FormWindowState.Minimized;
-        IconButton close = AddToGamePage(new IconButton(Glyph.Close, Side) { Location = new Point(1024 - 46, 8) });
+        IconButton close = AddToGamePage(new IconButton(Glyph.Close, Side) { Location = new Point(W - 46, 8) });
         close.Click += (s, e) => Close();
 
         nameLbl = AddToGamePage(new Label

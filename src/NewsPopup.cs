@@ -69,7 +69,7 @@ internal class NewsPopup : Form {
             using (var bp = new Pen(border, 1.5f)) g.DrawPath(bp, path);
         }
         // The accent bar is inset 16px at top and bottom.
-        if (important) using (var accent = new SolidBrush(Color.FromArgb(232, 72, 72))) g.FillRectangle(accent, 1, 16, 4, Height-32);
+        if (important) using (var accent = new SolidBrush(Theme.Red)) g.FillRectangle(accent, 1, 16, 4, Height-32);
         using (Font f = Theme.F(700, 14f))
             TextRenderer.DrawText(g, head, f, new Rectangle(Pad, Pad, W - Pad*2, 24), important ? Color.FromArgb(255,120,120) : Theme.Fg, TextFormatFlags.EndEllipsis|TextFormatFlags.NoPrefix|TextFormatFlags.NoPadding);
         using (Font f = Theme.F(400, 13f))

@@ -20,7 +20,7 @@ internal class NoticeItem : Control {
         // A card counts as a link only when a sixth entry exists and is non-empty.
         link = it.Length > 5 && !string.IsNullOrEmpty(it[5]);
         SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
-        BackColor = Color.FromArgb(14, 23, 18);
+        BackColor = Theme.Card;
         Cursor = link ? Cursors.Hand : Cursors.Default;
         int tw = width - Pad*2;   // text width
         // Measure height with the same WordBreak + NoPrefix flags GDI text is
@@ -49,7 +49,7 @@ internal class NoticeItem : Control {
         if (important)                                     { disp="QUAN TRỌNG"; tc=Color.FromArgb(255,120,120); tb=Color.FromArgb(78,26,28); }
         else if (t=="maintenance" || t=="bảo trì")            { disp="BẢO TRÌ"; tc=Color.FromArgb(111,181,255); tb=Color.FromArgb(25,46,54); }
         else if (t=="event" || t=="sự kiện")                  { disp="SỰ KIỆN"; tc=Theme.Accent; tb=Color.FromArgb(21,51,34); }
-        else                                                  { disp="CẬP NHẬT"; tc=Color.FromArgb(240,163,92); tb=Color.FromArgb(47,46,31); }  // update / default
+        else                                                  { disp="CẬP NHẬT"; tc=Theme.Warn; tb=Color.FromArgb(47,46,31); }  // update / default
         using (Font f = Theme.F(600, 11f)) {
             float cw = Theme.SpacedWidth(g, disp, f, 1); RectangleF cr = new RectangleF(Pad, 12, cw+16, 20);
             using (var p = Theme.Round(cr, 6f)) using (var b = new SolidBrush(tb)) g.FillPath(b, p);
@@ -72,7 +72,7 @@ internal class NoticeItem : Control {
         if (body!="")
             using (Font f = Theme.F(400, 13f)) {
                 // remaining height for body, so it wraps within card
-                TextRenderer.DrawText(g, body, f, new Rectangle(Pad,y,Width-Pad*2,Height-y-12), Color.FromArgb(190,202,194), TextFormatFlags.WordBreak|TextFormatFlags.NoPrefix);
+                TextRenderer.DrawText(g, body, f, new Rectangle(Pad,y,Width-Pad*2,Height-y-12), Theme.Body, TextFormatFlags.WordBreak|TextFormatFlags.NoPrefix);
             }
         // separator line at bottom
         using (var p = new Pen(Color.FromArgb(28,39,33))) g.DrawLine(p, Pad,Height-1, Width-Pad,Height-1);

@@ -106,7 +106,7 @@ class GameItem : Control {
         }
         using (Font f = Theme.F(800, 24))
             TextRenderer.DrawText(g, Num, f, new Rectangle(10, 36, 64, 30),
-                Dim ? Color.FromArgb(111, 126, 115) : Theme.Accent,
+                Dim ? Theme.Dim : Theme.Accent,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
 
         using (Font f = Theme.F(700, 16))
@@ -167,7 +167,7 @@ class NewsCard : Control {
             using(SolidBrush br=new SolidBrush(fill))g.FillPath(br,card);
             using (Pen bd = new Pen(border)) g.DrawPath(bd, card);
         }
-        if(Important)using(SolidBrush bar=new SolidBrush(Color.FromArgb(232,72,72)))g.FillRectangle(bar,1,14,3,Height-28);
+        if(Important)using(SolidBrush bar=new SolidBrush(Theme.Red))g.FillRectangle(bar,1,14,3,Height-28);
 
         string kind; Color tc, bc;
         // Important cards take the important badge even when Kind holds the Vietnamese spelling.
@@ -176,7 +176,7 @@ class NewsCard : Control {
             case "important": kind = "QUAN TRỌNG"; tc = Color.FromArgb(255, 120, 120); bc = Color.FromArgb(78, 26, 28); break;
             case "event":   kind = "SỰ KIỆN";   tc = Theme.Accent;                       bc = Color.FromArgb(21, 51, 34); break;
             case "feature": kind = "TÍNH NĂNG"; tc = Color.FromArgb(111, 181, 255);      bc = Color.FromArgb(25, 46, 54); break;
-            case "update":  kind = "CẬP NHẬT";  tc = Color.FromArgb(240, 163, 92);       bc = Color.FromArgb(47, 46, 31); break;
+            case "update":  kind = "CẬP NHẬT";  tc = Theme.Warn;                         bc = Color.FromArgb(47, 46, 31); break;
             default:        kind = Kind.ToUpper(); tc = Theme.Body; bc = Color.FromArgb(35, 45, 40); break;
         }
         if (kind != "") {
@@ -207,7 +207,7 @@ class BellChip:Control{
         Theme.DrawGlyph(g,Glyph.Bell,new RectangleF(r.X+8.5f,r.Y+6.5f,19,19),count>0||hover?Color.White:Theme.Muted,1.8f);
         if(count>0){
             // Counts above 9 are shown as "9+" so the text fits inside the 19-pixel badge.
-            string txt=count>9?"9+":count.ToString();RectangleF dot=new RectangleF(Width-19.5f,.5f,19,19);using(SolidBrush b=new SolidBrush(Color.FromArgb(232,72,72)))g.FillEllipse(b,dot);using(Font f=Theme.F(700,11))TextRenderer.DrawText(g,txt,f,Rectangle.Round(dot),Color.White,TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter|TextFormatFlags.NoPadding);
+            string txt=count>9?"9+":count.ToString();RectangleF dot=new RectangleF(Width-19.5f,.5f,19,19);using(SolidBrush b=new SolidBrush(Theme.Red))g.FillEllipse(b,dot);using(Font f=Theme.F(700,11))TextRenderer.DrawText(g,txt,f,Rectangle.Round(dot),Color.White,TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter|TextFormatFlags.NoPadding);
         }
     }
 }
@@ -216,7 +216,7 @@ class NoticePanel:Form{
     const int W=460,MaxH=480;
     public NoticePanel(List<string[]> items,Action<string> open){
         FormBorderStyle=FormBorderStyle.None;ShowInTaskbar=false;StartPosition=FormStartPosition.Manual;
-        BackColor=Color.FromArgb(14,23,18);DoubleBuffered=true;KeyPreview=true;
+        BackColor=Theme.Card;DoubleBuffered=true;KeyPreview=true;
         Controls.Add(new Label{Text="Thông báo",Font=Theme.F(700,16),ForeColor=Theme.Fg,AutoSize=true,Location=new Point(18,14),BackColor=BackColor});
         Panel list=new Panel{AutoScroll=true,Location=new Point(1,50),BackColor=BackColor};
         int y=0;
