@@ -1,9 +1,9 @@
 using System.Drawing;
 using System.Windows.Forms;
 
-// Full-screen semi-transparent dark overlay shown behind the style picker / hotkey
-// dialog, so the app visibly dims while a popup ceremony is active (instead of just
-// the popup floating over the app).
+// Semi-transparent dark overlay over the window, shown behind an UpdateDialog, so the
+// app visibly dims while the dialog is open (instead of just the dialog floating over
+// the app).
 internal class DimForm : Form {
     /// <summary>
     /// The owner must be non-null. It is used only for its bounds, not assigned as this form's

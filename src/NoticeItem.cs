@@ -1,7 +1,7 @@
 using System.Drawing;
 using System.Windows.Forms;
 
-// One news card. `[date,tag,title,body(\n),link(url or "")]`.
+// One notice in the notice panel. `[id,date,tag,title,body(\n),link(url or "")]`.
 internal class NoticeItem : Control {
     private const int Pad = 17;               // card padding
     private readonly string date, tag, title, body;
